@@ -105,12 +105,12 @@ internal static class TaskbarPin {
 		anchor.FormBorderStyle = FormBorderStyle.None;
 		anchor.ShowInTaskbar = false;
 		anchor.StartPosition = FormStartPosition.Manual;
-		anchor.Size = new System.Drawing.Size(1, 1);
+		anchor.Size = new Size(1, 1);
 		anchor.Opacity = 0;
 		anchor.TopMost = true;
 		int px, py;
 		if (args.Length >= 4 && int.TryParse(args[2], out px) && int.TryParse(args[3], out py)) {
-			anchor.Location = new System.Drawing.Point(px, py);
+			anchor.Location = new Point(px, py);
 		}
 		anchor.Shown += delegate(object sender, EventArgs ev) {
 			anchor.Activate();
